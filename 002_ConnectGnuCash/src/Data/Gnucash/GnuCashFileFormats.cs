@@ -1,0 +1,8 @@
+namespace eInvoice.Connector.GnuCash.Data.Gnucash
+{
+    public enum GnuCashFileFormats
+    {
+        XML,
+        SQLite
+    }
+}

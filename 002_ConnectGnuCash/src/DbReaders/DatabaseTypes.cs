@@ -1,0 +1,10 @@
+namespace eInvoice.Connector.GnuCash.DatabaseHelper
+{
+    public enum DatabaseTypes
+    {
+        Unknown,
+        SQLite,
+        MySQL,
+        PostgreSQL
+    }
+}
