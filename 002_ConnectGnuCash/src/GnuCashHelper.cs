@@ -1459,10 +1459,10 @@ namespace eInvoice.Connector.GnuCash
 
                             if (entryDiscount != 0)
                             {
-                                if (entryDiscountHow == DiscountHows.DisAfterTax)
+                                if (entryDiscountHow == DiscountHows.POSTTAX)
                                 {
                                     // Percent of the price including taxes
-                                    if (entryDiscountType == DiscountTypes.Percent)
+                                    if (entryDiscountType == DiscountTypes.PERCENT)
                                     {
                                         var entryTotalTaxAmount2 = entryPrice * entryTotalTaxRate;
 
@@ -1475,10 +1475,10 @@ namespace eInvoice.Connector.GnuCash
 
                                     entryNetPrice = entryPrice - entryDiscount;
                                 }
-                                else if (entryDiscountHow == DiscountHows.DisBeforeTax || (int)entryDiscountHow == 1)
+                                else if (entryDiscountHow == DiscountHows.PRETAX || (int)entryDiscountHow == 1)
                                 {
                                     // Percent of the price
-                                    if (entryDiscountType == DiscountTypes.Percent)
+                                    if (entryDiscountType == DiscountTypes.PERCENT)
                                     {
                                         entryDiscount /= 100;
 
@@ -1488,7 +1488,7 @@ namespace eInvoice.Connector.GnuCash
                                     entryNetPrice = entryPrice - entryDiscount;
 
                                     // Taxes are calculated from the discounted price
-                                    if (entryDiscountHow == DiscountHows.DisBeforeTax)
+                                    if (entryDiscountHow == DiscountHows.PRETAX)
                                     {
                                         entryPrice = entryNetPrice;
                                     }
@@ -1527,7 +1527,7 @@ namespace eInvoice.Connector.GnuCash
                                 }
                             }
 
-                            if (entryTotalBritishTaxAmount > 0)
+                            if (entryTotalBritishTaxAmount != 0)
                             {
                                 if (!invoice._taxEntries.TryGetValue(entryTotalBritishTaxRate, out var invoiceTaxEntry))
                                 {
@@ -1576,7 +1576,7 @@ namespace eInvoice.Connector.GnuCash
                             invoice.localItems.Add(entry);
                             localPosition++;
                         }
-                        invoice.InvoiceTypeName = invoice.IsCreditNote ? InvoiceTypes.CreditNote : InvoiceTypes.Invoice;
+                        invoice.InvoiceTypeName = invoice.IsCreditNote ? InvoiceTypes.CREDITNOTE : InvoiceTypes.INVOICE;
                     }
 
 
@@ -1600,7 +1600,7 @@ namespace eInvoice.Connector.GnuCash
 
                     invoice.TaxSum = Math.Round(invoice.TaxSum, 2, MidpointRounding.AwayFromZero);
 
-                    if (invoice.InvoiceTypeName == InvoiceTypes.CreditNote)
+                    if (invoice.InvoiceTypeName == InvoiceTypes.CREDITNOTE)
                     {
                         invoice.Payed = 0.0m;
                         negSum = 0.0m;

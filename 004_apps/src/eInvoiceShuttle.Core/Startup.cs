@@ -1,3 +1,4 @@
+using eInvoice.Connector.GnuCash.Utilities;
 using eInvoice.Core;
 using eInvoice.Core.Common;
 using log4net;
@@ -27,7 +28,7 @@ namespace eInvoiceShuttle.Core
 			// Load configuration files. If the configuration cannot be loaded, throw to signal failure
 			var appName = Assembly.GetEntryAssembly()?.GetName().Name ?? "eInvoiceShuttle";
 
-			aliasTable = CoreStaticHelpers.ReadKeyValueFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "AliasTable.txt"), ':');
+			aliasTable = StaticHelpers.ReadKeyValueFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "AliasTable.txt"), ':');
 
 			string filePath;
 			_config = CoreCommon.GetConfiguration(args, out filePath) ?? throw new Exception(string.Format("Cannot load configuration file from '{0}'", filePath));

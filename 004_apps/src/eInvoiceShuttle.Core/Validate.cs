@@ -63,6 +63,7 @@ namespace eInvoiceShuttle.Core
 		{
 			None = 0,
 			CreateHtmlReport = 1,
+			XRechnung = 2,
 		}
 
 		/// <summary>

@@ -21,7 +21,7 @@ public static class ConnectStringBuilder
 						ex = new ArgumentException("SQLite file name cannot be null or empty.");
 						return false;
 					}
-					connectString = $"Data Source={sqliteFileName}";
+					connectString = $"Data Source={sqliteFileName};FailIfMissing=True";
 					break;
 				case DatabaseTypes.MySQL:
 					if (string.IsNullOrEmpty(host))

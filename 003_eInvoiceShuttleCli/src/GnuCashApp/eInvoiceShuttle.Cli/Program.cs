@@ -102,12 +102,12 @@ internal class Program
 
             var aliasTable = startup.AliasTable;
 
-            eInvoice.Core.eInvoice.SetConfiguration(log, config, aliasTable);
+            global::eInvoice.Core.eInvoice.SetConfiguration(log, config, aliasTable);
 
             InvoiceRepository invoicesDataBase = new InvoiceRepository(config,aliasTable);
 
             Exception? error = null;
-            var res = invoicesDataBase.SetDatabaseConnection(dbConfiguration, ref error);
+            var res = invoicesDataBase.SetDatabaseConnection(dbConfiguration, out error);
             if (!res)
                 throw error ?? new Exception("Failed to configure database connection");
             
@@ -129,7 +129,7 @@ internal class Program
             }
             AddressesConfig addressesConfig = StaticHelper.TryGetConfigurationOrThrow<AddressesConfig>(log, config, AddressesConfig.AddressesSection);
 
-            res = invoicesDataBase.Refresh(ref error, true);
+            res = invoicesDataBase.Refresh(out error, true);
             if (!res)
                 throw error ?? new Exception("Failed to refresh invoices");
 
@@ -504,7 +504,7 @@ internal class Program
         invoiceIdFilter = config.GetValue<string>("eInvoiceShuttle.Core:Filter:Customer");
         if (!string.IsNullOrEmpty(invoiceIdFilter))
         {
-            repository.ApplyFilter(FilterType.CustomerId, invoiceIdFilter);
+            repository.ApplyFilter(FilterType.CustomerName, invoiceIdFilter);
             anyFilter = true;
         }
 
@@ -512,7 +512,7 @@ internal class Program
         invoiceIdFilter = config.GetValue<string>("eInvoiceShuttle.Core:Filter:Date");
         if (!string.IsNullOrEmpty(invoiceIdFilter))
         {
-            repository.ApplyFilter(FilterType.DateTime, invoiceIdFilter);
+            repository.ApplyFilter(FilterType.Date, invoiceIdFilter);
             anyFilter = true;
         }
 

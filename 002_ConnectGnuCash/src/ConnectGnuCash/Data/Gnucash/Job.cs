@@ -9,6 +9,19 @@ namespace eInvoice.Connector.GnuCash.Data.Gnucash;
 public class Job
 {
 	/// <summary>
+	/// Owner types as GnuCash stores them
+	/// </summary>
+	public enum OwnerTypes
+	{
+		None = 0,
+		Undefined = 1,
+		Customer = 2,
+		Job = 3,
+		Vendor = 4,
+		Employee = 5
+	}
+
+	/// <summary>
 	/// GUID of the job
 	/// </summary>
 	public string? Guid { get; set; }

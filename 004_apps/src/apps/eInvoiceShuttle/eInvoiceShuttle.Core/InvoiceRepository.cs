@@ -2,6 +2,8 @@ using eInvoice.Abstractions.Dto;
 using eInvoice.Connector.GnuCash;
 using eInvoice.Connector.GnuCash.Data.Gnucash;
 using eInvoice.Connector.GnuCash.Utilities;
+using eInvoice.Core.Common;
+using DatabaseHelper = eInvoice.Connector.GnuCash.DatabaseHelper;
 using log4net;
 using Microsoft.Extensions.Configuration;
 using System;
@@ -65,7 +67,7 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
             }
             var tempHelper = new GnuCashHelper(_config, _aliasTable);
             Exception? ex3 = null;
-            if (string.IsNullOrEmpty(connectString) || !tempHelper.Initialize(dbConfig.DatabaseType, connectString, ref ex3))
+            if (string.IsNullOrEmpty(connectString) || !tempHelper.Initialize(dbConfig.DatabaseType, connectString, out ex3))
             {
                 ex = ex3;
                 Log.Error($"Failed to initialize GnuCashHelper: {ex?.ExtMessage()}");

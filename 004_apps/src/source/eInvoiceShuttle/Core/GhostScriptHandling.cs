@@ -1,5 +1,6 @@
 using eInvoice.Abstractions.Interfaces;
 using eInvoice.Connector.GnuCash.Utilities;
+using eInvoice.Core;
 using Microsoft.Extensions.Configuration;
 using System.Diagnostics;
 using System.Globalization;
