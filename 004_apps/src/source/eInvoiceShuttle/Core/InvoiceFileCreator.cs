@@ -116,7 +116,7 @@ namespace eInvoiceShuttle.Core
                 }
 
                 var pdfCmdR = pdfCmdResult.Value ?? throw new InvalidOperationException ("PDF creation command is missing");
-                var addAssignments = new Dictionary<string, string> { { "srcFile", _srcInvoiceFile } };
+                var addAssignments = new Dictionary<string, string> { { "srcFile", Path.GetFileName(_srcInvoiceFile) } };
                 var expandResult = _documentHandling.TryExpandShellCommand (pdfKey, _invoice, pdfCmdR, addAssignments);
                 if (expandResult.IsFailure)
                 {
