@@ -22,7 +22,7 @@ public class DocumentTests
         var (exitCode, output) = RunCli(dir, Connection + "FileName=" + Book, "--eInvoiceShuttle.Core:Filter:Customer=beispiel ag",
             "--eInvoiceShuttle.Cli:CreateExpandedTemplate=true");
         Assert.True(exitCode == 0, output);
-        Assert.Equal(new[] { "000001.html", "000003.html", "000004.html" }, Directory.GetFiles(Path.Combine(dir, "out")).Select(Path.GetFileName).Order());
+        Assert.Equal(new[] { "000001.html", "000003.html", "000004.html" }, Directory.GetFiles(Path.Combine(dir, "out")).Select(Path.GetFileName).Order(StringComparer.Ordinal));
         var html = File.ReadAllText(Path.Combine(dir, "out", "000001.html"));
         foreach (var expected in new[] { "<h1>Rechnung 000001</h1>", "Hauptstraße 5", "05.03.2025", "19.03.2025", "01.03.2025", "04011000-12345-67",
             "P-2025-01", "855,00", "USt. 19 % auf 855,00", "162,45 €", "1.070,95 €", "570,95 €", "Zahlbar innerhalb von 14 Tagen", "DE02120300000000202051" })
