@@ -97,7 +97,7 @@ namespace eInvoiceShuttle.Core
 					return ValidateResults.CreateError(error);
 				}
 
-				var javaExe = Path.Combine(javaHome, "bin", "java.exe");
+				var javaExe = Path.Combine(javaHome, "bin", OperatingSystem.IsWindows() ? "java.exe" : "java");
 				log.Debug($"Nr:{id}: Resolved Java executable path: {javaExe}");
 				if (!File.Exists(javaExe))
 				{
@@ -121,6 +121,7 @@ namespace eInvoiceShuttle.Core
 				var validatorDir = DetectValidatorPath(log, config);
 				log.Debug($"Nr:{id}: Validator path: {validatorDir}");
 				resultPath = Path.GetFullPath(resultPath);
+				xmlFile = Path.GetFullPath(xmlFile);
 				if (string.IsNullOrEmpty(validatorDir))
 				{
 					log.Error($"Nr:{id}: Validator folder not found.");
@@ -286,7 +287,7 @@ namespace eInvoiceShuttle.Core
 				if (!string.IsNullOrEmpty(configuredPath) && Directory.Exists(configuredPath))
 				{
 					log.Info($"Validator path found in settings: {configuredPath}");
-					return configuredPath;
+					return Path.GetFullPath(configuredPath);
 				}
 
 				// Start from the executable’s directory and search upwards
