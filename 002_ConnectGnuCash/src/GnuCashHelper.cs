@@ -584,7 +584,7 @@ namespace eInvoice.Connector.GnuCash
             var sDay = stDay.ToUniversalTime();
             var eDay = enDay.ToUniversalTime();
 
-            string query = $"SELECT quantity_num, quantity_denom FROM splits inner join transactions as trans on splits.tx_guid=trans.guid WHERE trans.post_date >= :datemin and trans.post_date <= :datemax and account_guid = :guid";
+            string query = $"SELECT quantity_num, quantity_denom FROM splits inner join transactions as trans on splits.tx_guid=trans.guid WHERE trans.post_date >= @datemin and trans.post_date <= @datemax and account_guid = @guid";
             if (!_dbHelper.OpenConnection(out var ex)) return null;
             using (var cmd = _dbHelper.CreateCommand(query))
             {
@@ -622,7 +622,7 @@ namespace eInvoice.Connector.GnuCash
             var sDay = stDay.ToUniversalTime();
             var eDay = enDay.ToUniversalTime();
 
-            string query = $"SELECT splits.*,trx.*,splits.guid as sguid,trx.guid as tguid FROM splits inner join transactions as trx on splits.tx_guid=trx.guid WHERE trx.post_date >= :datemin and trx.post_date <= :datemax and splits.account_guid = :guid";
+            string query = $"SELECT splits.*,trx.*,splits.guid as sguid,trx.guid as tguid FROM splits inner join transactions as trx on splits.tx_guid=trx.guid WHERE trx.post_date >= @datemin and trx.post_date <= @datemax and splits.account_guid = @guid";
 
             if (!_dbHelper.OpenConnection(out var ex)) return null;
             using (var cmd = _dbHelper.CreateCommand(query))
@@ -640,7 +640,7 @@ namespace eInvoice.Connector.GnuCash
                         var sp = new TransactionSplit();
                         var curGuid = (string)rd["currency_guid"];
                         tr.Currency = _commoditiesGUI[(string)rd["currency_guid"]].CurrencySymbol;
-                        tr.Date = DateTime.ParseExact((string)rd["post_date"], "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture).ToLocalTime();
+                        tr.Date = ReadValue<DateTime>(rd, "post_date");
                         tr.Description = (string)rd["description"];
                         tr.Guid = (string)rd["tguid"];
                         tr.Reference = (string)rd["num"];
@@ -772,7 +772,7 @@ namespace eInvoice.Connector.GnuCash
                 trx.Guid = CreateGuid();
 
                 var sql = "INSERT INTO transactions (guid,currency_guid,num,post_date,enter_date,description) " +
-                  "VALUES (:guid, :currency_guid, :num, :post_date, :enter_date, :description);";
+                  "VALUES (@guid, @currency_guid, @num, @post_date, @enter_date, @description);";
 
                 if (!_dbHelper.OpenConnection(out var ex))
                 {
@@ -796,7 +796,7 @@ namespace eInvoice.Connector.GnuCash
 
                 // NOTE: Unsure if timespec_val should be 'now' with ticks set to 0 or if 1970 is correct by GC to get to the ticks=0
                 sql = "INSERT INTO slots (obj_guid,name,slot_type,int64_val,timespec_val,numeric_val_num,numeric_val_denom, gdate_val) " +
-                                "VALUES (:obj_guid, 'date-posted',10,0,'1970-01-01 00:00:00',0,1,:date);";
+                                "VALUES (@obj_guid, 'date-posted',10,0,'1970-01-01 00:00:00',0,1,@date);";
 
                 using (var cmd = _dbHelper.CreateCommand(sql))
                 {
@@ -812,7 +812,7 @@ namespace eInvoice.Connector.GnuCash
                 {
                     sql =
                         "INSERT INTO splits ( guid, tx_guid, account_guid, memo, action,reconcile_state,reconcile_date,        value_num, value_denom,quantity_num,quantity_denom)" +
-                        "               VALUES (:guid,:tx_guid,:account_guid,:memo,:action,'n'            ,'1970-01-01 00:00:00',:value_num,:value_denom,:value_num,:value_denom);";
+                        "               VALUES (@guid,@tx_guid,@account_guid,@memo,@action,'n'            ,'1970-01-01 00:00:00',@value_num,@value_denom,@value_num,@value_denom);";
 
                     using (var cmd = _dbHelper.CreateCommand(sql))
                     {
