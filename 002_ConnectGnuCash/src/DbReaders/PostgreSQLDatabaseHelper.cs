@@ -39,7 +39,8 @@ namespace eInvoice.Connector.GnuCash.DatabaseHelper
         public override void AddWithValue(DbCommand cmd, string parameterName, object value)
         {
             if (cmd is not NpgsqlCommand sqlCmd) throw new Exception("Expecting postgresql command in AddWithValue");
-            sqlCmd.Parameters.AddWithValue(parameterName, value ?? DBNull.Value);
+            var parameter = sqlCmd.Parameters.AddWithValue(parameterName, value ?? DBNull.Value);
+            if (value is string) parameter.NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Unknown; // let the server read text as the column's type (e.g. timestamp)
         }
     }
 }
