@@ -96,3 +96,33 @@ public class ConnectorTests
         Assert.Null(invoice.DueDate);
     }
 }
+
+/// <summary>Notes, items and terms as a user may write them in GnuCash, on a changed copy of the test book.</summary>
+public class ConnectorNotesTests
+{
+    [Fact]
+    public void LiquidInNotesAndItems_CultureFromNotes_AndUntaxedItemWithoutCategory()
+    {
+        var book = Path.Combine(TestSupport.NewDir(), "book.gnucash");
+        File.Copy(TestSupport.Book, book);
+        using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + book))
+        {
+            db.Open();
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = "UPDATE invoices SET notes = 'Culture:=en-GB\nPlease pay {{ GrossAmountSum }} by {{ DueDate | date: \"%Y-%m-%d\" }}.' WHERE id = '000001';" +
+                "UPDATE entries SET description = 'Licence {{ InvoiceId }}' WHERE description = 'Software-Lizenz';" +
+                "UPDATE entries SET i_taxable = 0 WHERE description = 'Kleinauftrag';";
+            cmd.ExecuteNonQuery();
+        }
+        using var repository = TestSupport.OpenRepository(TestSupport.Connection + "FileName=" + book);
+        var invoices = repository.GetInvoices(new[] { "000001", "000002", "000005" }).ToDictionary(i => i.InvoiceId);
+
+        Assert.Equal("en-GB", invoices["000001"].CI.Name);
+        Assert.Equal("Invoice", invoices["000001"].InvoiceType);
+        Assert.Equal("Please pay 1070.95 by 2025-03-19.", invoices["000001"].Notes.Line);
+        Assert.Equal("Licence 000002", invoices["000002"].Items[0].Description);
+
+        Assert.False(invoices["000005"].Valid);
+        Assert.Contains("a tax category must be defined in the invoice notes", invoices["000005"].ErrorMsg);
+    }
+}
