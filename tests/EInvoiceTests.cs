@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using System.Xml.Linq;
 using Xunit;
 using static eInvoiceShuttle.Tests.TestSupport;
@@ -21,11 +20,14 @@ public class EInvoiceTests
         return element!.Value;
     }
 
+    /// <summary>Runs a poppler tool; it must read the file without error.</summary>
     private static string Run(string tool, string args)
     {
-        using var process = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true })!;
+        using var process = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
+        Assert.True(process.ExitCode == 0 && error.Result == "", $"{tool} {args}: {error.Result}");
         return output;
     }
 
@@ -77,28 +79,53 @@ public class EInvoiceTests
         Assert.Contains("Nr:000005: the invoice has no invoice date (not posted)", output);
     }
 
+    /// <summary>Checks a ZUGFeRD PDF as a receiver reads it: the XMP that the catalog points to (pdfinfo -meta), Info (pdfinfo),
+    /// the embedded file (pdfdetach, with PDFsharp for /AF and /AFRelationship) and its text (pdftotext). Returns the embedded XRechnung.</summary>
+    private static string AssertZugferd(string pdf)
+    {
+        var xmp = XDocument.Parse(Run("pdfinfo", $"-meta \"{pdf}\""));
+        XNamespace fx = "urn:factur-x:pdfa:CrossIndustryDocument:invoice:1p0#", pdfNs = "http://ns.adobe.com/pdf/1.3/", xmpNs = "http://ns.adobe.com/xap/1.0/";
+        string Property(XName name) => xmp.Descendants().Attributes(name).Select(a => a.Value).Concat(xmp.Descendants(name).Select(e => e.Value)).Single();
+        Assert.Equal(("3", "INVOICE", "xrechnung.xml", "1.0", "XRECHNUNG"), (Property((XNamespace)"http://www.aiim.org/pdfa/ns/id/" + "part"),
+            Property(fx + "DocumentType"), Property(fx + "DocumentFileName"), Property(fx + "Version"), Property(fx + "ConformanceLevel")));
+        var schema = xmp.Descendants((XNamespace)"http://www.aiim.org/pdfa/ns/schema#" + "namespaceURI").Single(e => e.Value == fx.NamespaceName).Parent!;
+        Assert.Equal(new[] { "ConformanceLevel", "DocumentFileName", "DocumentType", "Version" },
+            schema.Descendants((XNamespace)"http://www.aiim.org/pdfa/ns/property#" + "name").Select(e => e.Value).Order());
+
+        var info = Run("pdfinfo", $"-isodates \"{pdf}\"").Split('\n').Where(l => l.Contains(':')).ToDictionary(l => l[..l.IndexOf(':')], l => l[(l.IndexOf(':') + 1)..].Trim());
+        Assert.Equal((info["Producer"], info["Creator"]), (Property(pdfNs + "Producer"), Property(xmpNs + "CreatorTool")));
+        Assert.Equal(DateTimeOffset.Parse(info["CreationDate"]), DateTimeOffset.Parse(Property(xmpNs + "CreateDate")));
+        Assert.Equal(DateTimeOffset.Parse(info["ModDate"]), DateTimeOffset.Parse(Property(xmpNs + "ModifyDate")));
+
+        Assert.Contains("1: xrechnung.xml", Run("pdfdetach", $"-list \"{pdf}\""));
+        var saved = Path.Combine(Path.GetDirectoryName(pdf)!, "embedded.xml");
+        Run("pdfdetach", $"-save 1 -o \"{saved}\" \"{pdf}\"");
+        using (var document = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+        {
+            var fileSpec = (PdfSharp.Pdf.PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)document.Internals.Catalog.Elements.GetArray("/AF")!.Elements[0]).Value;
+            Assert.Equal(("xrechnung.xml", "/Alternative"), (fileSpec.Elements.GetString("/UF"), fileSpec.Elements.GetName("/AFRelationship")));
+        }
+        Assert.Contains("Beispiel AG", Run("pdftotext", $"\"{pdf}\" -"));
+        return File.ReadAllText(saved);
+    }
+
     [Fact]
     public void Zugferd_EmbedsTheXRechnungIntoThePdfA3()
     {
-        var dir = NewDir();
+        var dir = NewDir(); // with CreatePDF the PDF stays and the ZUGFeRD PDF stands beside it
         var (exitCode, output) = RunCli(dir, Connection + "FileName=" + Book, "--eInvoiceShuttle.Core:Filter:InvoiceId=000001",
-            "--eInvoiceShuttle.Cli:CreateZUGfERD=true", "--eInvoiceShuttle.Cli:CreateXRechnung=true");
+            "--eInvoiceShuttle.Cli:CreateZUGfERD=true", "--eInvoiceShuttle.Cli:CreatePDF=true", "--eInvoiceShuttle.Cli:CreateXRechnung=true");
         Assert.True(exitCode == 0, output);
-        var pdf = Path.Combine(dir, "out", "000001.pdf");
-        Assert.Equal(new[] { "000001.pdf", "000001.xml" }, Directory.GetFiles(Path.Combine(dir, "out")).Select(Path.GetFileName).Order(StringComparer.Ordinal));
-        Assert.Contains("1: xrechnung.xml", Run("pdfdetach", $"-list \"{pdf}\""));
-        Run("pdfdetach", $"-save 1 -o \"{dir}/embedded.xml\" \"{pdf}\"");
-        Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "out", "000001.xml")), File.ReadAllBytes(Path.Combine(dir, "embedded.xml")));
-        var content = Encoding.Latin1.GetString(File.ReadAllBytes(pdf));
-        Assert.Contains("<fx:ConformanceLevel>XRECHNUNG</fx:ConformanceLevel>", content);
-        Assert.Contains("pdfaid:part='3'", content);
+        var outDir = Path.Combine(dir, "out");
+        Assert.Equal(new[] { "000001.pdf", "000001.xml", "000001_zugferd.pdf" }, Directory.GetFiles(outDir).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+        Assert.DoesNotContain("xrechnung.xml", Run("pdfdetach", $"-list \"{Path.Combine(outDir, "000001.pdf")}\""));
+        Assert.Equal(File.ReadAllText(Path.Combine(outDir, "000001.xml")), AssertZugferd(Path.Combine(outDir, "000001_zugferd.pdf")));
 
-        dir = NewDir(); // with CreatePDF the PDF stays and the ZUGFeRD PDF stands beside it
-        (exitCode, output) = RunCli(dir, Connection + "FileName=" + Book, "--eInvoiceShuttle.Core:Filter:InvoiceId=000003",
-            "--eInvoiceShuttle.Cli:CreateZUGfERD=true", "--eInvoiceShuttle.Cli:CreatePDF=true");
+        dir = NewDir(); // CreateZUGfERD alone: the PDF itself becomes the ZUGFeRD PDF
+        (exitCode, output) = RunCli(dir, Connection + "FileName=" + Book, "--eInvoiceShuttle.Core:Filter:InvoiceId=000003", "--eInvoiceShuttle.Cli:CreateZUGfERD=true");
         Assert.True(exitCode == 0, output);
-        Assert.Equal(new[] { "000003.pdf", "000003_zugferd.pdf" }, Directory.GetFiles(Path.Combine(dir, "out")).Select(Path.GetFileName).Order(StringComparer.Ordinal));
-        Assert.DoesNotContain("xrechnung.xml", Run("pdfdetach", $"-list \"{Path.Combine(dir, "out", "000003.pdf")}\""));
-        Assert.Contains("1: xrechnung.xml", Run("pdfdetach", $"-list \"{Path.Combine(dir, "out", "000003_zugferd.pdf")}\""));
+        Assert.Equal(new[] { "000003.pdf" }, Directory.GetFiles(Path.Combine(dir, "out")).Select(Path.GetFileName));
+        var xml = XDocument.Parse(AssertZugferd(Path.Combine(dir, "out", "000003.pdf")));
+        Assert.Equal(("000003", "381"), (Value(xml, "rsm:ExchangedDocument", "ID"), Value(xml, "rsm:ExchangedDocument", "TypeCode")));
     }
 }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using eInvoice.Abstractions.Dto;
 using eInvoice.Abstractions.Interfaces;
@@ -230,10 +232,30 @@ namespace eInvoice.Core
                     var xmp = Encoding.UTF8.GetString(metadata.Stream.UnfilteredValue);
                     var end = xmp.LastIndexOf("</rdf:RDF>", StringComparison.Ordinal);
                     if (end < 0) throw new InvalidDataException("the PDF's XMP metadata has no rdf:RDF");
-                    metadata.Elements.Remove("/Filter");
-                    metadata.Elements.Remove("/DecodeParms");
-                    metadata.Stream.Value = Encoding.UTF8.GetBytes(xmp.Insert(end, ZugferdXmp));
                     document.Save(target);
+
+                    // PDFsharp saves an XMP of its own, made from Info, as the catalog's /Metadata: an incremental update points the
+                    // catalog at the edited XMP again, which takes Producer, Creator and the dates from Info as PDFsharp saved it
+                    var info = document.Info;
+                    string XmpDate(DateTime date) => date.ToString("yyyy-MM-ddTHH:mm:ssK", Inv);
+                    xmp = InfoXmpProperties.Replace(xmp, "");
+                    var xmpBytes = Encoding.UTF8.GetBytes(xmp.Insert(xmp.LastIndexOf("</rdf:RDF>", StringComparison.Ordinal), ZugferdXmp +
+                        "<rdf:Description rdf:about=\"\" xmlns:pdf=\"http://ns.adobe.com/pdf/1.3/\" xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\">" +
+                        $"<pdf:Producer>{SecurityElement.Escape(info.Producer)}</pdf:Producer><xmp:CreatorTool>{SecurityElement.Escape(info.Creator)}</xmp:CreatorTool>" +
+                        $"<xmp:CreateDate>{XmpDate(info.CreationDate)}</xmp:CreateDate><xmp:ModifyDate>{XmpDate(info.ModificationDate)}</xmp:ModifyDate></rdf:Description>\n"));
+                    var saved = Regex.Match(File.ReadAllText(target, Encoding.Latin1), @"trailer\s*(<<.*>>)[^\n]*\nstartxref\s+(\d+)\s+%%EOF\s*$", RegexOptions.Singleline);
+                    catalog.Elements.SetReference("/Metadata", metadata);
+                    using var pdf = new FileStream(target, FileMode.Append);
+                    void Write(string text) => pdf.Write(Encoding.Latin1.GetBytes(text));
+                    var catalogAt = pdf.Position;
+                    Write($"{catalog.Internals.ObjectNumber} 0 obj\n{catalog}\nendobj\n");
+                    var metadataAt = pdf.Position;
+                    Write($"{metadata.Internals.ObjectNumber} 0 obj\n<< /Type /Metadata /Subtype /XML /Length {xmpBytes.Length} >>\nstream\n");
+                    pdf.Write(xmpBytes);
+                    Write("\nendstream\nendobj\n");
+                    var xrefAt = pdf.Position;
+                    Write($"xref\n{catalog.Internals.ObjectNumber} 1\n{catalogAt:D10} 00000 n \n{metadata.Internals.ObjectNumber} 1\n{metadataAt:D10} 00000 n \n" +
+                        $"trailer\n{saved.Groups[1].Value[..^2]}/Prev {saved.Groups[2].Value}>>\nstartxref\n{xrefAt}\n%%EOF\n");
                 }
                 _log?.Info($"Nr:{id}: XRechnung embedded into '{target}'");
                 return Result.Success();
@@ -245,6 +267,8 @@ namespace eInvoice.Core
         }
 
         private const string XRechnungFileName = "xrechnung.xml";
+        // Info's values in the XMP (attributes or elements), which the ZUGFeRD PDF's XMP takes anew
+        private static readonly Regex InfoXmpProperties = new(@"\s(pdf:Producer|xmp:CreatorTool|xmp:CreateDate|xmp:ModifyDate)=('[^']*'|""[^""]*"")|<(pdf:Producer|xmp:CreatorTool|xmp:CreateDate|xmp:ModifyDate)>[^<]*</\3>");
         private const string Fx = "urn:factur-x:pdfa:CrossIndustryDocument:invoice:1p0#";
 
         private static string FxProperty(string name, string description) =>
