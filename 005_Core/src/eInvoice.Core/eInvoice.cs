@@ -229,7 +229,7 @@ namespace eInvoice.Core
 
                     var metadata = catalog.Elements.GetDictionary("/Metadata")
                         ?? throw new InvalidDataException("the PDF has no XMP metadata (no PDF/A)");
-                    var xmp = Encoding.UTF8.GetString(metadata.Stream.UnfilteredValue);
+                    var xmp = InfoXmpProperties.Replace(Encoding.UTF8.GetString(metadata.Stream.UnfilteredValue), "");
                     var end = xmp.LastIndexOf("</rdf:RDF>", StringComparison.Ordinal);
                     if (end < 0) throw new InvalidDataException("the PDF's XMP metadata has no rdf:RDF");
                     document.Save(target);
@@ -238,8 +238,7 @@ namespace eInvoice.Core
                     // catalog at the edited XMP again, which takes Producer, Creator and the dates from Info as PDFsharp saved it
                     var info = document.Info;
                     string XmpDate(DateTime date) => date.ToString("yyyy-MM-ddTHH:mm:ssK", Inv);
-                    xmp = InfoXmpProperties.Replace(xmp, "");
-                    var xmpBytes = Encoding.UTF8.GetBytes(xmp.Insert(xmp.LastIndexOf("</rdf:RDF>", StringComparison.Ordinal), ZugferdXmp +
+                    var xmpBytes = Encoding.UTF8.GetBytes(xmp.Insert(end, ZugferdXmp +
                         "<rdf:Description rdf:about=\"\" xmlns:pdf=\"http://ns.adobe.com/pdf/1.3/\" xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\">" +
                         $"<pdf:Producer>{SecurityElement.Escape(info.Producer)}</pdf:Producer><xmp:CreatorTool>{SecurityElement.Escape(info.Creator)}</xmp:CreatorTool>" +
                         $"<xmp:CreateDate>{XmpDate(info.CreationDate)}</xmp:CreateDate><xmp:ModifyDate>{XmpDate(info.ModificationDate)}</xmp:ModifyDate></rdf:Description>\n"));
