@@ -6,7 +6,8 @@ using Xunit;
 
 namespace eInvoiceShuttle.Tests;
 
-/// <summary>GnuCashHelper's library calls on a copy of the test book.</summary>
+/// <summary>GnuCashHelper's library calls on a copy of the test book; alone, as one test sets the time zone.</summary>
+[Collection(nameof(LibraryTests))]
 public class LibraryTests
 {
     private static (GnuCashHelper Helper, string Book) Open()
@@ -18,6 +19,15 @@ public class LibraryTests
         Assert.True(ConnectStringBuilder.CreateGnuCashConnectString(DatabaseTypes.SQLite, out _, out var connectString, book, null, null, null, null, null));
         Assert.True(helper.Initialize(DatabaseTypes.SQLite, connectString!, out var ex), ex?.Message);
         return (helper, book);
+    }
+
+    private static string? Execute(string book, string sql)
+    {
+        using var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + book);
+        db.Open();
+        using var cmd = db.CreateCommand();
+        cmd.CommandText = sql;
+        return cmd.ExecuteScalar()?.ToString();
     }
 
     [Fact]
@@ -39,9 +49,28 @@ public class LibraryTests
     }
 
     [Fact]
+    public void PostingDateSlot_IsTheLocalDayEastOfUtc()
+    {
+        var timeZone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var (helper, book) = Open();
+            Assert.True(helper.AddTransaction(new DateTime(2026, 3, 2), "Miete", "Bank", -800m, "Erlöse", 800m, out var error), error);
+            Assert.Equal("20260302", Execute(book, "SELECT gdate_val FROM slots WHERE name = 'date-posted' AND obj_guid = (SELECT guid FROM transactions WHERE description = 'Miete')"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", timeZone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    [Fact]
     public void WrongTransactions_AreRefusedAndNothingIsWritten()
     {
-        var (helper, _) = Open();
+        var (helper, book) = Open();
         var date = new DateTime(2026, 2, 1);
         Assert.False(helper.AddTransaction(date, "x", "Bank", 10m, "Erlöse", -9m, out var error));
         Assert.StartsWith("Sum of splits must be 0.0! Here: 1", error);
@@ -53,6 +82,12 @@ public class LibraryTests
         Assert.Empty(helper.GetTransactions("Bank", "2026", "2026", out error)!);
         Assert.Null(helper.GetTransactions("Kasse", "2026", "2026", out error));
         Assert.Equal("Unknown account with name 'Kasse'", error);
+
+        // a split that the book refuses leaves no transaction behind
+        Execute(book, "CREATE TRIGGER refuse_split BEFORE INSERT ON splits BEGIN SELECT RAISE(ABORT, 'split refused'); END");
+        Assert.False(helper.AddTransaction(date, "x", "Bank", 10m, "Erlöse", -10m, out error));
+        Assert.Contains("split refused", error);
+        Assert.Equal("0", Execute(book, "SELECT COUNT(*) FROM transactions WHERE description = 'x'"));
     }
 
     [Fact]
@@ -78,3 +113,6 @@ public class LibraryTests
         Assert.True(helper.IsLocked);
     }
 }
+
+[CollectionDefinition(nameof(LibraryTests), DisableParallelization = true)]
+public class LibraryTestsCollection { }

@@ -737,7 +737,7 @@ namespace eInvoice.Connector.GnuCash
                     trx.Date = DateTime.Now;
                 }
                 var date_posted = ConvertToGnuCashDate(trx.Date);
-                var gdate = trx.Date.ToUniversalTime().ToString("yyyyMMdd");
+                var gdate = trx.Date.ToString("yyyyMMdd");
                 var date_entered = ConvertToGnuCashDate(DateTime.Now);
 
                 if (string.IsNullOrEmpty(trx.Currency))
@@ -779,8 +779,11 @@ namespace eInvoice.Connector.GnuCash
                     error = ex?.Message ?? "Could not open the database connection.";
                     return false;
                 }
+                // all rows or none: the transaction is rolled back when it is disposed uncommitted
+                using var dbTransaction = _dbHelper.Connection.BeginTransaction();
                 using (var cmd = _dbHelper.CreateCommand(sql))
                 {
+                    cmd.Transaction = dbTransaction;
 
                     // Using field values may seem more convoluted, but it prevents SQL Injection attacks
                     _dbHelper.AddWithValue(cmd, "guid", trx.Guid!);
@@ -800,6 +803,7 @@ namespace eInvoice.Connector.GnuCash
 
                 using (var cmd = _dbHelper.CreateCommand(sql))
                 {
+                    cmd.Transaction = dbTransaction;
                     // Using field values may seem more convoluted, but it prevents SQL Injection attacks
                     _dbHelper.AddWithValue(cmd, "obj_guid", trx.Guid!);
                     _dbHelper.AddWithValue(cmd, "date", gdate);
@@ -816,6 +820,7 @@ namespace eInvoice.Connector.GnuCash
 
                     using (var cmd = _dbHelper.CreateCommand(sql))
                     {
+                        cmd.Transaction = dbTransaction;
                         // Using field values may seem more convoluted, but it prevents SQL Injection attacks
                         _dbHelper.AddWithValue(cmd, "guid", s.Guid!);
                         _dbHelper.AddWithValue(cmd, "tx_guid", trx.Guid!);
@@ -829,7 +834,7 @@ namespace eInvoice.Connector.GnuCash
 
                     }
                 }
-
+                dbTransaction.Commit();
 
             }
             catch (Exception ex)
