@@ -28,6 +28,22 @@ public class ConnectorTests
     }
 
     [Fact]
+    public void Filter_IsReappliedOnReload_ButNotWhenItsRegexIsBroken()
+    {
+        var book = Path.Combine(TestSupport.NewDir(), "book.gnucash");
+        File.Copy(TestSupport.Book, book);
+        using var repository = TestSupport.OpenRepository(TestSupport.Connection + "FileName=" + book);
+        Assert.ThrowsAny<ArgumentException>(() => repository.ApplyFilter(FilterType.InvoiceId, "r:["));
+        repository.ApplyFilter(FilterType.CustomerName, "Ex*");
+        Assert.True(repository.Refresh(out var ex, true), ex?.Message);
+        Assert.Equal("000002", Assert.Single(repository.InvoiceOverviews).InvoiceId);
+
+        TestSupport.Execute(book, "UPDATE invoices SET id = '000009' WHERE id = '000002'");
+        repository.UpdateInvoiceOverviews();
+        Assert.Equal("000009", Assert.Single(repository.InvoiceOverviews).InvoiceId);
+    }
+
+    [Fact]
     public void Invoice_WithTwoRatesDiscountPaymentAndReferences()
     {
         var invoice = Read("000001");
@@ -105,15 +121,9 @@ public class ConnectorNotesTests
     {
         var book = Path.Combine(TestSupport.NewDir(), "book.gnucash");
         File.Copy(TestSupport.Book, book);
-        using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + book))
-        {
-            db.Open();
-            using var cmd = db.CreateCommand();
-            cmd.CommandText = "UPDATE invoices SET notes = 'Culture:=en-GB\nPlease pay {{ GrossAmountSum }} by {{ DueDate | date: \"%Y-%m-%d\" }}.' WHERE id = '000001';" +
-                "UPDATE entries SET description = 'Licence {{ InvoiceId }}' WHERE description = 'Software-Lizenz';" +
-                "UPDATE entries SET i_taxable = 0 WHERE description = 'Kleinauftrag';";
-            cmd.ExecuteNonQuery();
-        }
+        TestSupport.Execute(book, "UPDATE invoices SET notes = 'Culture:=en-GB\nPlease pay {{ GrossAmountSum }} by {{ DueDate | date: \"%Y-%m-%d\" }}.' WHERE id = '000001';" +
+            "UPDATE entries SET description = 'Licence {{ InvoiceId }}' WHERE description = 'Software-Lizenz';" +
+            "UPDATE entries SET i_taxable = 0 WHERE description = 'Kleinauftrag';");
         using var repository = TestSupport.OpenRepository(TestSupport.Connection + "FileName=" + book);
         var invoices = repository.GetInvoices(new[] { "000001", "000002", "000005" }).ToDictionary(i => i.InvoiceId);
 

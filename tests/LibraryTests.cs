@@ -21,15 +21,6 @@ public class LibraryTests
         return (helper, book);
     }
 
-    private static string? Execute(string book, string sql)
-    {
-        using var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + book);
-        db.Open();
-        using var cmd = db.CreateCommand();
-        cmd.CommandText = sql;
-        return cmd.ExecuteScalar()?.ToString();
-    }
-
     [Fact]
     public void AddedTransaction_IsReadBackAndCountedByBalance()
     {
@@ -58,7 +49,7 @@ public class LibraryTests
         {
             var (helper, book) = Open();
             Assert.True(helper.AddTransaction(new DateTime(2026, 3, 2), "Miete", "Bank", -800m, "Erlöse", 800m, out var error), error);
-            Assert.Equal("20260302", Execute(book, "SELECT gdate_val FROM slots WHERE name = 'date-posted' AND obj_guid = (SELECT guid FROM transactions WHERE description = 'Miete')"));
+            Assert.Equal("20260302", TestSupport.Execute(book, "SELECT gdate_val FROM slots WHERE name = 'date-posted' AND obj_guid = (SELECT guid FROM transactions WHERE description = 'Miete')"));
         }
         finally
         {
@@ -84,10 +75,10 @@ public class LibraryTests
         Assert.Equal("Unknown account with name 'Kasse'", error);
 
         // a split that the book refuses leaves no transaction behind
-        Execute(book, "CREATE TRIGGER refuse_split BEFORE INSERT ON splits BEGIN SELECT RAISE(ABORT, 'split refused'); END");
+        TestSupport.Execute(book, "CREATE TRIGGER refuse_split BEFORE INSERT ON splits BEGIN SELECT RAISE(ABORT, 'split refused'); END");
         Assert.False(helper.AddTransaction(date, "x", "Bank", 10m, "Erlöse", -10m, out error));
         Assert.Contains("split refused", error);
-        Assert.Equal("0", Execute(book, "SELECT COUNT(*) FROM transactions WHERE description = 'x'"));
+        Assert.Equal("0", TestSupport.Execute(book, "SELECT COUNT(*) FROM transactions WHERE description = 'x'"));
     }
 
     [Fact]
@@ -103,13 +94,7 @@ public class LibraryTests
         Assert.Contains("EUR", helper.Currencies);
 
         Assert.False(helper.IsLocked);
-        using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + book))
-        {
-            db.Open();
-            using var cmd = db.CreateCommand();
-            cmd.CommandText = "INSERT INTO gnclock (hostname, pid) VALUES ('host', 42)";
-            cmd.ExecuteNonQuery();
-        }
+        TestSupport.Execute(book, "INSERT INTO gnclock (hostname, pid) VALUES ('host', 42)");
         Assert.True(helper.IsLocked);
     }
 }

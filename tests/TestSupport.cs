@@ -32,6 +32,16 @@ public static class TestSupport
         return (process.ExitCode, stdout + stderr.Result);
     }
 
+    /// <summary>Runs SQL on a SQLite book beside the program's own connection; returns the first value.</summary>
+    public static string? Execute(string book, string sql)
+    {
+        using var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + book);
+        db.Open();
+        using var cmd = db.CreateCommand();
+        cmd.CommandText = sql;
+        return cmd.ExecuteScalar()?.ToString();
+    }
+
     /// <summary>Opens the book as Program does: Startup, InvoiceRepository, SetDatabaseConnection, Refresh.</summary>
     public static InvoiceRepository OpenRepository(params string[] args)
     {

@@ -173,8 +173,8 @@ namespace eInvoiceShuttle.Core
 				// STEP 5 – Determine output & report paths
 				// ----------------------------------------------
 				var reportFile = Path.GetFullPath(
-					Path.Combine(Path.GetDirectoryName(xmlFile) ?? Directory.GetCurrentDirectory(),
-								 Path.GetFileNameWithoutExtension(xmlFile) + "-report.html"));
+					Path.Combine(validatorResultsPath,
+								 Path.GetFileNameWithoutExtension(xmlFile) + "-report.html"), validatorDir); // where the validator, run in its folder, writes it
 
 				log.Debug($"Nr:{id}: Report output path resolved: {reportFile}");
 

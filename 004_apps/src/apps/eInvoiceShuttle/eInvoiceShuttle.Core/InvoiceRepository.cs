@@ -127,8 +127,8 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
 
     public void ApplyFilter(FilterType filterType, string pattern)
     {
-        _filters.Add((filterType, pattern)); // store for re-application if invoices are reloaded
         _invoiceOverviews = ApplyFilter(_invoiceOverviews ?? _invoiceOverviewsOriginal, filterType, pattern);
+        _filters.Add((filterType, pattern)); // store for re-application if invoices are reloaded
     }
 
     private void RecreateFilter()
@@ -156,6 +156,7 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
     public void UpdateInvoiceOverviews()
     {
         GetInvoiceOverviews();
+        RecreateFilter();
     }
 
     public bool Refresh(out Exception? ex, bool keepOpen = false)
