@@ -57,6 +57,11 @@ public class CliTests
             "--eInvoiceShuttle.Core:Addresses:Dump=true", "--eInvoiceShuttle.Core:Addresses:OutputFile=" + csv);
         Assert.Equal(0, exitCode);
         Assert.Contains("\"Exemple SARL\"", File.ReadAllText(csv));
+
+        // the key is the user's: another user's settings folder holds another secret
+        (exitCode, output) = RunCliAs(NewDir(), dir, Connection + "FileName=", Connection + "EncryptedKey=" + key);
+        Assert.Equal(1, exitCode);
+        Assert.Contains("The encrypted connection key is invalid", output);
     }
 
     [Fact]

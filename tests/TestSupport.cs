@@ -20,9 +20,13 @@ public static class TestSupport
     }
 
     /// <summary>Runs eInvoiceShuttle.Cli in workDir; returns exit code and all output.</summary>
-    public static (int ExitCode, string Output) RunCli(string workDir, params string[] args)
+    public static (int ExitCode, string Output) RunCli(string workDir, params string[] args) => RunCliAs(null, workDir, args);
+
+    /// <summary>As <see cref="RunCli"/>, for a user whose settings folder (XDG_CONFIG_HOME) is configHome, when given.</summary>
+    public static (int ExitCode, string Output) RunCliAs(string? configHome, string workDir, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = workDir, RedirectStandardOutput = true, RedirectStandardError = true };
+        if (configHome != null) psi.Environment["XDG_CONFIG_HOME"] = configHome;
         psi.ArgumentList.Add(Path.Combine(BinDir, "eInvoiceShuttle.Cli.dll"));
         foreach (var arg in args) psi.ArgumentList.Add(arg);
         using var process = Process.Start(psi)!;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using eInvoice.Connector.GnuCash.DatabaseHelper;
 
@@ -12,7 +11,23 @@ namespace eInvoice.Core.Common
     /// </summary>
     public class DatabaseConfiguration
     {
-        private static readonly byte[] Key = SHA256.HashData(Encoding.UTF8.GetBytes("eInvoiceShuttle.DatabaseConfiguration"));
+        /// <summary>
+        /// The user's own random key, made on first use in the user's settings folder and readable by the user alone
+        /// </summary>
+        private static readonly Lazy<byte[]> Key = new(() =>
+        {
+            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "eInvoiceShuttle", "connection.key");
+            if (!File.Exists(file))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                var temp = file + "." + Guid.NewGuid().ToString("N");
+                var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+                if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                using (var stream = new FileStream(temp, options)) stream.Write(RandomNumberGenerator.GetBytes(32));
+                try { File.Move(temp, file); } catch (IOException) { File.Delete(temp); } // another start made it first
+            }
+            return File.ReadAllBytes(file);
+        });
         private const int NonceSize = 12, TagSize = 16;
 
         public DatabaseTypes DatabaseType { get; set; }
@@ -24,7 +39,7 @@ namespace eInvoice.Core.Common
         public string? DatabaseName { get; set; }
 
         /// <summary>
-        /// The settings, encrypted (AES-GCM) and Base64 encoded
+        /// The settings, encrypted (AES-GCM) with the user's key and Base64 encoded
         /// </summary>
         public string Serialize()
         {
@@ -32,7 +47,7 @@ namespace eInvoice.Core.Common
             var data = new byte[NonceSize + TagSize + plain.Length];
             var nonce = data.AsSpan(0, NonceSize);
             RandomNumberGenerator.Fill(nonce);
-            using var aes = new AesGcm(Key, TagSize);
+            using var aes = new AesGcm(Key.Value, TagSize);
             aes.Encrypt(nonce, plain, data.AsSpan(NonceSize + TagSize), data.AsSpan(NonceSize, TagSize));
             return Convert.ToBase64String(data);
         }
@@ -47,7 +62,7 @@ namespace eInvoice.Core.Common
             {
                 var data = Convert.FromBase64String(encryptedKey.Trim());
                 var plain = new byte[data.Length - NonceSize - TagSize];
-                using var aes = new AesGcm(Key, TagSize);
+                using var aes = new AesGcm(Key.Value, TagSize);
                 aes.Decrypt(data.AsSpan(0, NonceSize), data.AsSpan(NonceSize + TagSize), data.AsSpan(NonceSize, TagSize), plain);
                 return JsonSerializer.Deserialize<DatabaseConfiguration>(plain) ?? throw new InvalidDataException("empty");
             }
