@@ -30,8 +30,7 @@ public class ConnectorTests
     [Fact]
     public void Filter_IsReappliedOnReload_ButNotWhenItsRegexIsBroken()
     {
-        var book = Path.Combine(TestSupport.NewDir(), "book.gnucash");
-        File.Copy(TestSupport.Book, book);
+        var book = TestSupport.CopyBook();
         using var repository = TestSupport.OpenRepository(TestSupport.Connection + "FileName=" + book);
         Assert.ThrowsAny<ArgumentException>(() => repository.ApplyFilter(FilterType.InvoiceId, "r:["));
         repository.ApplyFilter(FilterType.CustomerName, "Ex*");
@@ -119,8 +118,7 @@ public class ConnectorNotesTests
     [Fact]
     public void LiquidInNotesAndItems_CultureFromNotes_AndUntaxedItemWithoutCategory()
     {
-        var book = Path.Combine(TestSupport.NewDir(), "book.gnucash");
-        File.Copy(TestSupport.Book, book);
+        var book = TestSupport.CopyBook();
         TestSupport.Execute(book, "UPDATE invoices SET notes = 'Culture:=en-GB\nPlease pay {{ GrossAmountSum }} by {{ DueDate | date: \"%Y-%m-%d\" }}.' WHERE id = '000001';" +
             "UPDATE entries SET description = 'Licence {{ InvoiceId }}' WHERE description = 'Software-Lizenz';" +
             "UPDATE entries SET i_taxable = 0 WHERE description = 'Kleinauftrag';");

@@ -12,8 +12,7 @@ public class LibraryTests
 {
     private static (GnuCashHelper Helper, string Book) Open()
     {
-        var book = Path.Combine(TestSupport.NewDir(), "book.gnucash");
-        File.Copy(TestSupport.Book, book);
+        var book = TestSupport.CopyBook();
         var startup = new Startup(new[] { TestSupport.Connection + "FileName=" + book });
         var helper = new GnuCashHelper(startup.Configuration, startup.AliasTable);
         Assert.True(ConnectStringBuilder.CreateGnuCashConnectString(DatabaseTypes.SQLite, out _, out var connectString, book, null, null, null, null, null));

@@ -36,6 +36,14 @@ public static class TestSupport
         return (process.ExitCode, stdout + stderr.Result);
     }
 
+    /// <summary>A copy of the test book in a new folder, to change or write to.</summary>
+    public static string CopyBook()
+    {
+        var book = Path.Combine(NewDir(), "book.gnucash");
+        File.Copy(Book, book);
+        return book;
+    }
+
     /// <summary>Runs SQL on a SQLite book beside the program's own connection; returns the first value.</summary>
     public static string? Execute(string book, string sql)
     {

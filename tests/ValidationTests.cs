@@ -27,7 +27,8 @@ public class ValidationTests
         // the report paths returned name the files in the results folder, also when the XML lies elsewhere
         Assert.Equal(0, RunCli(dir, Connection + "FileName=" + Book, "--eInvoiceShuttle.Core:Filter:InvoiceId=000001", "--eInvoiceShuttle.Cli:CreateXRechnung=true").ExitCode);
         var startup = new Startup(new[] { Connection + "FileName=" + Book, Validation + "JavaHome=" + JavaHome, Validation + "ValidatorPath=" + ValidatorDir });
-        var results = Core.Validate.DoValidate(startup.Logger, startup.Configuration, OpenRepository().GetInvoice("000001"),
+        using var repository = OpenRepository();
+        var results = Core.Validate.DoValidate(startup.Logger, startup.Configuration, repository.GetInvoice("000001"),
             Path.Combine(dir, "out", "000001.xml"), Path.Combine(dir, "reports"), Core.Validate.ValidateOptions.XRechnung);
         Assert.Equal(Path.Combine(dir, "reports", "000001-report.xml"), results.ReportXml);
         Assert.True(File.Exists(results.ReportXml));
