@@ -28,7 +28,7 @@ namespace eInvoice.Connector.GnuCash
         private Dictionary<string, AccountDef> _accountsDict = [];
         private Dictionary<string, AccountDef> _accountsGuidDict = [];
         private Dictionary<string, Commodities> _commodities = [];
-        private Dictionary<string, Commodities> _commoditiesGUI = [];
+        private Dictionary<string, Commodities> _commoditiesGuidDict = [];
         private Dictionary<string, BillTerms> _billTerms = [];
         private Dictionary<string, CustomerData> _customers = [];
         private Dictionary<string, Job> _jobs = [];
@@ -84,7 +84,6 @@ namespace eInvoice.Connector.GnuCash
         }
 
         private static IReadOnlyDictionary<string, string> _aliasTable = new Dictionary<string, string>();
-        private static Dictionary<string, string> _currencyToSymbol = new();
         private readonly IConfiguration? _config;
         private AppSettingsData _appSettingsData;
         private const string CultureInfoName = "Culture";
@@ -99,19 +98,6 @@ namespace eInvoice.Connector.GnuCash
         private const string CompanyTaxNumberKey = "options/Tax/Tax Number";
         protected IDatabaseHelper _dbHelper;
         private static bool _connectionInfoPrinted = false;
-
-        private string GetAndCheckConnectionString(bool readOnly = false)
-        {
-            if (!readOnly)
-            {
-                return "Data Source=" + "'" + _connectString + "'" + ";Mode=ReadWrite;Pooling=false";
-            }
-            else
-            {
-                return "Data Source=" + "'" + _connectString + "'" + ";Mode=ReadOnly;Pooling=false";
-            }
-
-        }
 
         public bool OpenConnection()
         {
@@ -183,7 +169,7 @@ namespace eInvoice.Connector.GnuCash
                 _connectString = connectString;
                 lock (_dbHelperLock)
                 {
-                    _dbHelper = DatabaseFactory.CreateHelper(databaseType, _connectString); ;
+                    _dbHelper = DatabaseFactory.CreateHelper(databaseType, _connectString);
                 }
 
                 CountryHelper.Initialize(log);
@@ -202,7 +188,7 @@ namespace eInvoice.Connector.GnuCash
         }
 
         // Reading data is performed here, step by step
-        private bool ReadBillTermns(IDatabaseHelper iDB, out Exception except)
+        private bool ReadBillTerms(IDatabaseHelper iDB, out Exception except)
         {
             except = null!;
             using (var cmd = iDB.CreateCommand("SELECT * FROM billterms"))
@@ -410,10 +396,10 @@ namespace eInvoice.Connector.GnuCash
                 var cTxReg = dictTax.TryGetValue(CompanyTaxNumberKey, out tmp) ? (tmp as string ?? string.Empty) : string.Empty;
 
                 var lines = new string[] { };
-                var cAdress = dictBusiness.TryGetValue(CompanyAddressKey, out tmp) ? (tmp as string ?? string.Empty) : string.Empty;
-                if (!string.IsNullOrEmpty(cAdress))
+                var cAddress = dictBusiness.TryGetValue(CompanyAddressKey, out tmp) ? (tmp as string ?? string.Empty) : string.Empty;
+                if (!string.IsNullOrEmpty(cAddress))
                 {
-                    lines = cAdress.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                    lines = cAddress.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
                 }
 
                 var tradingName = _appSettingsData.SellerTradingName;
@@ -486,9 +472,9 @@ namespace eInvoice.Connector.GnuCash
                     }
 
                     (_accountsDict, _accountsGuidDict) = _accountReader.Read(_dbHelper, ReadValueWrapper);
-                    (_commodities, _commoditiesGUI) = _commodityReader.Read(_dbHelper, ReadValueWrapper);
+                    (_commodities, _commoditiesGuidDict) = _commodityReader.Read(_dbHelper, ReadValueWrapper);
 
-                    if (!ReadBillTermns(_dbHelper, out except)) return false;
+                    if (!ReadBillTerms(_dbHelper, out except)) return false;
                     if (!RefreshCustomerAndJobs(_dbHelper, out except)) return false;
                     if (!ReadTaxTables(_dbHelper, out except)) return false;
                     if (!ReadTaxTablesEntries(_dbHelper, out except)) return false;
@@ -639,7 +625,7 @@ namespace eInvoice.Connector.GnuCash
                         var tr = new Transaction();
                         var sp = new TransactionSplit();
                         var curGuid = (string)rd["currency_guid"];
-                        tr.Currency = _commoditiesGUI[(string)rd["currency_guid"]].CurrencySymbol;
+                        tr.Currency = _commoditiesGuidDict[curGuid].CurrencySymbol;
                         tr.Date = ReadValue<DateTime>(rd, "post_date");
                         tr.Description = (string)rd["description"];
                         tr.Guid = (string)rd["tguid"];
@@ -736,9 +722,9 @@ namespace eInvoice.Connector.GnuCash
                 {
                     trx.Date = DateTime.Now;
                 }
-                var date_posted = ConvertToGnuCashDate(trx.Date);
+                var date_posted = DateTimeHelper.ConvertToGnuCashDate(trx.Date);
                 var gdate = trx.Date.ToString("yyyyMMdd");
-                var date_entered = ConvertToGnuCashDate(DateTime.Now);
+                var date_entered = DateTimeHelper.ConvertToGnuCashDate(DateTime.Now);
 
                 if (string.IsNullOrEmpty(trx.Currency))
                 {
@@ -759,7 +745,7 @@ namespace eInvoice.Connector.GnuCash
                         return false;
                     }
                     s.AccountRef = acc;
-                    s.Guid = CreateGuid();
+                    s.Guid = GuidGenerator.CreateGuid();
                     s.TransactionRef = trx;
                     soll += s.Value;
                 }
@@ -769,7 +755,7 @@ namespace eInvoice.Connector.GnuCash
                     return false;
                 }
                 // write transaction into database
-                trx.Guid = CreateGuid();
+                trx.Guid = GuidGenerator.CreateGuid();
 
                 var sql = "INSERT INTO transactions (guid,currency_guid,num,post_date,enter_date,description) " +
                   "VALUES (@guid, @currency_guid, @num, @post_date, @enter_date, @description);";
@@ -1011,9 +997,8 @@ namespace eInvoice.Connector.GnuCash
                             var dict = ReadSlotData(_dbHelper, i.PostTxnGuid!, "trans-date-due", out var exz);
                             if (dict.TryGetValue("trans-date-due", out var dueDate))
                             {
-                                if (dueDate is DateTime)
+                                if (dueDate is DateTime dt)
                                 {
-                                    var dt = (DateTime)dueDate;
                                     i.DueDate = dt;
                                 }
                             }
@@ -1098,14 +1083,13 @@ namespace eInvoice.Connector.GnuCash
             invoice.Active = (ReadValue<long?>(rd, "active") ?? 0) != 0;
 
             var curGuid = ReadValue<string>(rd, "currency");
-            invoice.Currency = _commoditiesGUI.TryGetValue(curGuid, out var comm) ? comm.CurrencySymbol ?? string.Empty : string.Empty;
+            invoice.Currency = _commoditiesGuidDict.TryGetValue(curGuid, out var comm) ? comm.CurrencySymbol ?? string.Empty : string.Empty;
             invoice.Symbol = CurrencyHelper.GetCurrencySymbol(invoice.Currency);
 
             invoice.Notes = new NotesParser(notes, _appSettingsData.NotesDelimiter);
 
             invoice.Buyer = GetCustomerByGuidOrJob(probablyCusGuidOrJob) ?? new CustomerData();
             var ownerType = ReadValue<int>(rd, "owner_type");
-            var ownerGuid = ReadValue<string>(rd, "owner_guid");
             if (ownerType == (int)Job.OwnerTypes.Job)
             {
                 if (_jobs.TryGetValue(probablyCusGuidOrJob, out var j))
@@ -1122,9 +1106,8 @@ namespace eInvoice.Connector.GnuCash
             msg = null;
             if (ReadSlotData(_dbHelper, invoice.Guid!, "credit-note", out var exz).TryGetValue("credit-note", out var cnote))
             {
-                if (cnote is long)
+                if (cnote is long l)
                 {
-                    var l = (long)cnote;
                     invoice.IsCreditNote = l == 1;
                     if (invoice.IsCreditNote)
                     {
@@ -1146,9 +1129,8 @@ namespace eInvoice.Connector.GnuCash
             {
                 if (ReadSlotData(_dbHelper, invoice.PostTxnGuid!, "trans-date-due", out var exz).TryGetValue("trans-date-due", out var dueDate))
                 {
-                    if (dueDate is DateTime)
+                    if (dueDate is DateTime dt)
                     {
-                        var dt = (DateTime)dueDate;
                         invoice.DueDate = dt;
                     }
                 }
@@ -1301,7 +1283,7 @@ namespace eInvoice.Connector.GnuCash
 
                 DetermineCulture(invoice);
 
-                // Coillect unique invoice tax codes. Start with positions. Continue with buyer notes.
+                // Collect unique invoice tax codes. Start with positions. Continue with buyer notes.
                 HashSet<string> uniqueCodesSet = new HashSet<string>();
 
                 invoice.TaxCodes = new List<TaxData>();
@@ -1469,18 +1451,18 @@ namespace eInvoice.Connector.GnuCash
                                     // Percent of the price including taxes
                                     if (entryDiscountType == DiscountTypes.PERCENT)
                                     {
-                                        var entryTotalTaxAmount2 = entryPrice * entryTotalTaxRate;
+                                        var entryRateTaxAmount = entryPrice * entryTotalTaxRate;
 
-                                        var entryPrice2 = entryPrice + entryTotalTaxAmount2 + entryTotalTaxAmount;
+                                        var entryGrossPrice = entryPrice + entryRateTaxAmount + entryTotalTaxAmount;
 
                                         entryDiscount /= 100;
 
-                                        entryDiscount = entryPrice2 * entryDiscount;
+                                        entryDiscount = entryGrossPrice * entryDiscount;
                                     }
 
                                     entryNetPrice = entryPrice - entryDiscount;
                                 }
-                                else if (entryDiscountHow == DiscountHows.PRETAX || (int)entryDiscountHow == 1)
+                                else if (entryDiscountHow == DiscountHows.PRETAX || entryDiscountHow == DiscountHows.SAMETIME)
                                 {
                                     // Percent of the price
                                     if (entryDiscountType == DiscountTypes.PERCENT)
@@ -1519,9 +1501,9 @@ namespace eInvoice.Connector.GnuCash
 
                                             throw new Exception("Tax values are not supported");
                                         case TaxTypes.Percent:
-                                            var temppTaxTax200 = taxTableEntry.Amount / 100;
+                                            var taxRate = taxTableEntry.Amount / 100;
                                             // Calculate tax amount as Price * TaxRate for each tax
-                                            var taxValue = entryPrice * temppTaxTax200;
+                                            var taxValue = entryPrice * taxRate;
 
                                             entryTotalBritishTaxAmount += taxValue;
 
@@ -1797,16 +1779,6 @@ namespace eInvoice.Connector.GnuCash
         private Exception CreateTableReadException(string tableName, Exception innerException)
         {
             return new Exception($"There was an error reading data from table '{tableName}'", innerException);
-        }
-
-        private string CreateGuid()
-        {
-            return Guid.NewGuid().ToString().Replace("-", "");
-        }
-
-        private string ConvertToGnuCashDate(DateTime dtIn)
-        {
-            return dtIn.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss");
         }
 
         private T? ReadValue<T>(System.Data.Common.DbDataReader reader, string column)

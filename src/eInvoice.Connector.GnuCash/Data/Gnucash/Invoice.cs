@@ -229,7 +229,7 @@ public class Invoice : InvoiceBase, IInvoice
 	}
 	#endregion TaxAreas
 
-	#region TaxCoodes
+	#region TaxCodes
 	/// <summary>
 	/// Steuercodes der Rechnung
 	/// </summary>
@@ -251,7 +251,7 @@ public class Invoice : InvoiceBase, IInvoice
 			return categories.Count > 1;
 		}
 	}
-	#endregion TaxCoodes
+	#endregion TaxCodes
 
 	#region Actions
 	public Dictionary<string, bool> Actions { get; internal set; } = new Dictionary<string, bool>();

@@ -9,7 +9,7 @@ public class Transaction
 {
 	/// <summary>
 	/// Posted date (maps to tx_posted).
-	/// In gnucash's default timezone. Use ConvertToGnuCashDate to into GnuCash's expected format.
+	/// In gnucash's default timezone. Use ConvertToGnuCashDate to convert it into GnuCash's expected format.
 	/// </summary>
 	public DateTime Date { get; set; }
 
