@@ -9,7 +9,6 @@ using log4net;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -80,8 +79,6 @@ internal class Program
 {
     static async Task<int> Main(string[] args)
     {
-        Stopwatch stopwatch = Stopwatch.StartNew();
-
         if (args.Length == 0 
             || args.Contains("-h") || args.Contains("--help") || args.Contains("-?"))
         {
@@ -89,8 +86,8 @@ internal class Program
             return 0;
         }
 
-        var log = (ILog?)null;
-        var config = (IConfiguration?)null;
+        ILog? log = null;
+        IConfiguration? config = null;
         bool success = true;
 
         try
@@ -482,8 +479,6 @@ internal class Program
         int exitCode = !success ? 1 : 0;
         Environment.ExitCode = exitCode;
 
-        var runTimeSecs = stopwatch.Elapsed.TotalSeconds;
-
         return exitCode;
     }
 
@@ -493,26 +488,26 @@ internal class Program
         // Filter by InvoiceId
         var anyFilter = false;
 
-        string? invoiceIdFilter = config.GetValue<string>("eInvoiceShuttle.Core:Filter:InvoiceId");
-        if (!string.IsNullOrEmpty(invoiceIdFilter))
+        string? filter = config.GetValue<string>("eInvoiceShuttle.Core:Filter:InvoiceId");
+        if (!string.IsNullOrEmpty(filter))
         {
-            repository.ApplyFilter(FilterType.InvoiceId, invoiceIdFilter);
+            repository.ApplyFilter(FilterType.InvoiceId, filter);
             anyFilter = true;
         }
 
-        // Filter by CustomerId
-        invoiceIdFilter = config.GetValue<string>("eInvoiceShuttle.Core:Filter:Customer");
-        if (!string.IsNullOrEmpty(invoiceIdFilter))
+        // Filter by Customer
+        filter = config.GetValue<string>("eInvoiceShuttle.Core:Filter:Customer");
+        if (!string.IsNullOrEmpty(filter))
         {
-            repository.ApplyFilter(FilterType.CustomerName, invoiceIdFilter);
+            repository.ApplyFilter(FilterType.CustomerName, filter);
             anyFilter = true;
         }
 
         // Filter by Date
-        invoiceIdFilter = config.GetValue<string>("eInvoiceShuttle.Core:Filter:Date");
-        if (!string.IsNullOrEmpty(invoiceIdFilter))
+        filter = config.GetValue<string>("eInvoiceShuttle.Core:Filter:Date");
+        if (!string.IsNullOrEmpty(filter))
         {
-            repository.ApplyFilter(FilterType.Date, invoiceIdFilter);
+            repository.ApplyFilter(FilterType.Date, filter);
             anyFilter = true;
         }
 
