@@ -46,26 +46,26 @@ namespace eInvoiceShuttle.Core
         }
 
 
-        public Result TryExpandShellCommand (string id, IInvoice _invoice, ShellCommand shellCommand, IReadOnlyDictionary<string, string> addAssignments)
+        public Result TryExpandShellCommand (string id, IInvoice invoice, ShellCommand shellCommand, IReadOnlyDictionary<string, string> addAssignments)
         {
             try
             {
                 // expand with fluid
-                var cmdResult = FluidSupport.TryExpand(shellCommand.Cmd, _invoice, Culture, null, addAssignments);
+                var cmdResult = FluidSupport.TryExpand(shellCommand.Cmd, invoice, Culture, null, addAssignments);
                 if (cmdResult.IsFailure)
                 {
                     return Result.Failure(cmdResult.ErrorMessage ?? $"Failed to expand shell command {id}");
                 }
                 shellCommand.Cmd = cmdResult.Value ?? string.Empty;
 
-                cmdResult = FluidSupport.TryExpand(shellCommand.ExePath, _invoice, Culture, null, addAssignments);
+                cmdResult = FluidSupport.TryExpand(shellCommand.ExePath, invoice, Culture, null, addAssignments);
                 if (cmdResult.IsFailure)
                 {
                     return Result.Failure(cmdResult.ErrorMessage ?? $"Failed to expand executable path {id}");
                 }
                 shellCommand.ExePath = cmdResult.Value ?? string.Empty;
 
-                cmdResult = FluidSupport.TryExpand(shellCommand.Args, _invoice, Culture, null, addAssignments);
+                cmdResult = FluidSupport.TryExpand(shellCommand.Args, invoice, Culture, null, addAssignments);
                 if (cmdResult.IsFailure)
                 {
                     return Result.Failure(cmdResult.ErrorMessage ?? $"Failed to expand shell arguments {id}");

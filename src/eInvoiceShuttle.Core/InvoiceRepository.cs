@@ -181,14 +181,14 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
         _gnuCashHelper = null!;
     }
 
-    private List<InvoiceOverview> ApplyFilter(List<InvoiceOverview>? ids, FilterType filterType, string pattern)
+    private List<InvoiceOverview> ApplyFilter(List<InvoiceOverview>? overviews, FilterType filterType, string pattern)
     {
-        if (string.IsNullOrEmpty(pattern)) return ids;
+        if (string.IsNullOrEmpty(pattern)) return overviews;
 
         bool isRegexExplicit = false;
 
         // Support "r:" prefix to select real .NET regex
-        if (!isRegexExplicit && pattern.StartsWith("r:", StringComparison.OrdinalIgnoreCase))
+        if (pattern.StartsWith("r:", StringComparison.OrdinalIgnoreCase))
         {
             pattern = pattern.Substring(2);
             isRegexExplicit = true;
@@ -200,18 +200,18 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
             switch (filterType)
             {
                 case FilterType.CustomerName:
-                    return ids.Where(i => i?.CustomerName != null && string.Equals(i.CustomerName, pattern, StringComparison.OrdinalIgnoreCase)).ToList();
+                    return overviews.Where(i => i?.CustomerName != null && string.Equals(i.CustomerName, pattern, StringComparison.OrdinalIgnoreCase)).ToList();
 
                 case FilterType.Date:
                     // Simple Date compare: expect pattern like "20250102"; fall back to string
-                    return ids.Where(
+                    return overviews.Where(
                         i => i?.InvoiceDate == null ? false
                         : string.Equals(i.InvoiceDate?.ToString("yyyyMMdd"), pattern, StringComparison.OrdinalIgnoreCase)
                     ).ToList();
 
                 case FilterType.InvoiceId:
                 default:
-                    return ids.Where(
+                    return overviews.Where(
                         i => string.Equals(i?.InvoiceId, pattern, StringComparison.OrdinalIgnoreCase)
                         ).ToList();
             }
@@ -237,14 +237,14 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
         switch (filterType)
         {
             case FilterType.CustomerName:
-                return ids.Where(i => i?.CustomerName != null && rx.IsMatch(i.CustomerName)).ToList();
+                return overviews.Where(i => i?.CustomerName != null && rx.IsMatch(i.CustomerName)).ToList();
 
             case FilterType.Date:
-                return ids.Where(i => i?.InvoiceDate != null && rx.IsMatch(i.InvoiceDate.Value.ToString("yyyyMMdd"))).ToList();
+                return overviews.Where(i => i?.InvoiceDate != null && rx.IsMatch(i.InvoiceDate.Value.ToString("yyyyMMdd"))).ToList();
 
             case FilterType.InvoiceId:
             default:
-                return ids.Where(i => i?.InvoiceId != null && rx.IsMatch(i.InvoiceId)).ToList();
+                return overviews.Where(i => i?.InvoiceId != null && rx.IsMatch(i.InvoiceId)).ToList();
         }
     }
 
@@ -264,32 +264,32 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
         StringBuilder sb = new StringBuilder();
         SortedDictionary<string, Invoice> invoices = new SortedDictionary<string, Invoice>();
 
-        foreach (var invoice in _invoiceOverviewsOriginal)
+        foreach (var overview in _invoiceOverviewsOriginal)
         {
-            var invoi = GetInvoice(invoice.InvoiceId);
-            if (invoi == null) continue;
-            string id = invoi.Buyer.Id ?? string.Empty;
+            var invoice = GetInvoice(overview.InvoiceId);
+            if (invoice == null) continue;
+            string id = invoice.Buyer.Id ?? string.Empty;
             if (!invoices.ContainsKey(id))
             {
-                invoices[id] = invoi;
+                invoices[id] = invoice;
             }
         }
 
         bool hasHeader = false;
-        foreach (var invoice in invoices)
+        foreach (var entry in invoices)
         {
-            var invoi = invoice.Value;
+            var invoice = entry.Value;
             if (!hasHeader)
             {
-                AddCompany(invoi.Buyer.Id, invoi.Buyer.Company, true);
-                AddAddress("", invoi.Buyer.Address, true);
-                AddAddress("Ship-", invoi.Buyer.ShipAddress, true);
+                AddCompany(invoice.Buyer.Id, invoice.Buyer.Company, true);
+                AddAddress("", invoice.Buyer.Address, true);
+                AddAddress("Ship-", invoice.Buyer.ShipAddress, true);
                 sb.AppendLine();
                 hasHeader = true;
             }
-            AddCompany(invoi.Buyer.Id, invoi.Buyer.Company, false);
-            AddAddress("", invoi.Buyer.Address, false);
-            AddAddress("Ship-", invoi.Buyer.ShipAddress, false);
+            AddCompany(invoice.Buyer.Id, invoice.Buyer.Company, false);
+            AddAddress("", invoice.Buyer.Address, false);
+            AddAddress("Ship-", invoice.Buyer.ShipAddress, false);
             sb.AppendLine();
         }
         return sb.ToString().TrimEnd();

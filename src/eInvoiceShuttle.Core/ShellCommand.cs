@@ -85,7 +85,7 @@ namespace eInvoiceShuttle.Core
                 {
                     if (redirectStdout)
                     {
-                        process!.OutputDataReceived += (sender, e) =>
+                        process.OutputDataReceived += (sender, e) =>
                         {
                             if (e.Data != null)
                             {
@@ -95,7 +95,7 @@ namespace eInvoiceShuttle.Core
                     }
                     if (redirectStderr)
                     {
-                        process!.ErrorDataReceived += (sender, e) =>
+                        process.ErrorDataReceived += (sender, e) =>
                         {
                             if (e.Data != null)
                             {

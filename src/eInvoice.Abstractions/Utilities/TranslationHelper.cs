@@ -20,7 +20,7 @@ namespace eInvoice.Abstractions.Utilities
         public Dictionary<string, string> GetTranslations(CultureInfo ci, bool includeDefaultValue = true)
         {
             Dictionary<string, string> res = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            var isDefaultWin32Language = !ci.TwoLetterISOLanguageName
+            var isOtherThanDefaultLanguage = !ci.TwoLetterISOLanguageName
                 .Equals(DefaultLanguage, StringComparison.CurrentCultureIgnoreCase);
 
             foreach (var translationPairs in _translations)
@@ -35,7 +35,7 @@ namespace eInvoice.Abstractions.Utilities
                 }
                 else if (includeDefaultValue)
                 {
-                    if (isDefaultWin32Language && translationPairs.Value.TryGetValue(DefaultLanguage, out var fallback))
+                    if (isOtherThanDefaultLanguage && translationPairs.Value.TryGetValue(DefaultLanguage, out var fallback))
                     {
                         res[translationPairs.Key] = fallback;
                     }

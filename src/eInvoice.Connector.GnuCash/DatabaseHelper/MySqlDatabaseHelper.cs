@@ -21,7 +21,7 @@ public class MySqlDatabaseHelper : BaseDatabaseHelper
 			MySqlConnectionStringBuilder csb = new MySqlConnectionStringBuilder(ConnectString);
 			this.DatabaseOrFileName = csb.Database;
 
-			this.DBConnection = new MySqlConnector.MySqlConnection(this.ConnectString);
+			this.DBConnection = new MySqlConnection(this.ConnectString);
 			this.DBConnection.Open();
 			ConnectionInformation = "Connect to Mysql: " + RemoveKeyFromConnectionString(ConnectString, "password");
 			return true;
