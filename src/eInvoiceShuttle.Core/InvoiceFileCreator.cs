@@ -221,22 +221,22 @@ namespace eInvoiceShuttle.Core
 
         private Result CreateDirectoryIfNotExist (string fileName)
         {
-            string? pdfDir = Path.GetDirectoryName (fileName);
-            if (string.IsNullOrEmpty (pdfDir))
+            string? directory = Path.GetDirectoryName (fileName);
+            if (string.IsNullOrEmpty (directory))
             {
                 return Result.Success ();
             }
             // Ensure directory exists
-            if (!Directory.Exists (pdfDir))
+            if (!Directory.Exists (directory))
             {
                 try
                 {
-                    Directory.CreateDirectory (pdfDir);
-                    _log?.DebugFormat ("Directory created: '" + pdfDir + "'");
+                    Directory.CreateDirectory (directory);
+                    _log?.DebugFormat ("Directory created: '" + directory + "'");
                 }
                 catch (Exception ex)
                 {
-                    return Result.Failure ($"Failed to create directory '{pdfDir}' for XRechnung output file: " + ex.ExtMessage ());
+                    return Result.Failure ($"Failed to create directory '{directory}' for XRechnung output file: " + ex.ExtMessage ());
                 }
             }
             return Result.Success ();

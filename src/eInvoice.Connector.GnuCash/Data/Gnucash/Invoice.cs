@@ -123,7 +123,7 @@ public class Invoice : InvoiceBase, IInvoice
 
 	#region Items
 	/// <summary>
-	/// Invoice Postion
+	/// Invoice Position
 	/// </summary>
 	public List<IInvoiceEntry> Items
 	{
@@ -137,7 +137,7 @@ public class Invoice : InvoiceBase, IInvoice
 	}
 
 	/// <summary>
-	/// Invoice Postion
+	/// Invoice Position
 	/// </summary>
 	public List<InvoiceEntry> SumItems
 	{
@@ -151,7 +151,7 @@ public class Invoice : InvoiceBase, IInvoice
 	}
 
 	/// <summary>
-	/// Invoice Postion
+	/// Invoice Position
 	/// </summary>
 	public List<InvoiceTaxEntry> TaxEntries
 	{
