@@ -151,7 +151,7 @@ namespace eInvoice.Connector.GnuCash
 
             if (_appSettingsData.NotesDelimiter == null)
             {
-                _appSettingsData.NotesDelimiter = ":=";
+                _appSettingsData.NotesDelimiter = NotesParser.DefaultDelimiter;
 
                 log.Warn("NotesDelimiter is not configured. Using default delimiter: ':='");
             }
@@ -900,9 +900,9 @@ namespace eInvoice.Connector.GnuCash
 
                             buyer.Terms = !string.IsNullOrEmpty(terms) && _billTerms.TryGetValue(terms, out var t) ? t : null;
 
-                            buyer.Company.Vat = buyer.Notes.Dict.FindUsingAlias(_aliasTable, "vat");
-                            buyer.Company.Tin = buyer.Notes.Dict.FindUsingAlias(_aliasTable, "tin");
-                            buyer.Company.TradingName = buyer.Notes.Dict.FindUsingAlias(_aliasTable, "tradingname");
+                            buyer.Company.Vat = buyer.Notes.Dict.FindUsingAlias(_aliasTable, ConstantsEnums.VatIdKey);
+                            buyer.Company.Tin = buyer.Notes.Dict.FindUsingAlias(_aliasTable, ConstantsEnums.TinIdKey);
+                            buyer.Company.TradingName = buyer.Notes.Dict.FindUsingAlias(_aliasTable, ConstantsEnums.TradingNameKey);
 
                             _customers[guid] = buyer;
                         }
@@ -1228,7 +1228,7 @@ namespace eInvoice.Connector.GnuCash
 
         private void SetAction(Invoice invoice, InvoiceEntry entry, string? notes, string defaultAction = "")
         {
-            var np = string.IsNullOrWhiteSpace(_appSettingsData.NotesDelimiter) ? ":=" : _appSettingsData.NotesDelimiter;
+            var np = string.IsNullOrWhiteSpace(_appSettingsData.NotesDelimiter) ? NotesParser.DefaultDelimiter : _appSettingsData.NotesDelimiter;
             // prepend default action notes if notes does not contain :=
             if (!string.IsNullOrEmpty(notes) && !notes.Contains(np))
             {
@@ -1381,14 +1381,14 @@ namespace eInvoice.Connector.GnuCash
 
                                 if (string.IsNullOrEmpty(taxCategory) || !_taxDataContainer.GetDataForCulture(invoice.CI, taxCategory, ref td))
                                 {
-                                    taxCategory = invoice.Notes.Dict.GetOrDefault("taxCategory", string.Empty);
+                                    taxCategory = invoice.Notes.Dict.GetOrDefault(ConstantsEnums.TaxCategoryKey, string.Empty);
                                     if (!string.IsNullOrEmpty(taxCategory) && !_taxDataContainer.GetDataForCulture(invoice.CI, taxCategory, ref td))
                                     {
                                         retVal = $"The 'taxData.json' file does not contain a description for the '{taxCategory}' category defined in the invoice notes.";
                                     }
                                     if (string.IsNullOrEmpty(taxCategory))
                                     {
-                                        taxCategory = invoice.Buyer.Notes?.Dict.GetOrDefault("taxCategory", string.Empty) ?? string.Empty;
+                                        taxCategory = invoice.Buyer.Notes?.Dict.GetOrDefault(ConstantsEnums.TaxCategoryKey, string.Empty) ?? string.Empty;
                                         if (!string.IsNullOrEmpty(taxCategory) && !_taxDataContainer.GetDataForCulture(invoice.CI, taxCategory, ref td))
                                         {
                                             retVal = $"'taxData.json' does not contain a description for the '{taxCategory}' category defined in the buyer's notes. The buyer is '{invoice.Buyer.Company?.Name}'.";
