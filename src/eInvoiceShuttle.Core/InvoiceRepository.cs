@@ -165,8 +165,7 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
         var result = _gnuCashHelper.Refresh(out ex, keepOpen);
         if (!result) return false;  // error already logged in _gnuCashHelper.Refresh
         // update our data type from _gnuCashHelper.InvoiceOverviews
-        GetInvoiceOverviews();
-        RecreateFilter();
+        UpdateInvoiceOverviews();
         return result;
     }
 
