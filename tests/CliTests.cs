@@ -81,5 +81,10 @@ public class CliTests
         Assert.Contains("\"12 Rue de la Paix\"|\"75002\"|\"Paris\"|\"France\"|\"\"|\"FR\"|\"fr-FR\"", lines[2]);
         Assert.Contains("\"Am Weg 1\"|\"12345\"|\"Kleinstadt\"|\"Germany\"|\"\"|\"DE\"", lines[3]);
         Assert.Contains((byte)0xDF, File.ReadAllBytes(csv)); // ß in ISO-8859-1
+
+        // a plain file name lands in the working folder
+        (exitCode, _) = RunCli(dir, Connection + "FileName=" + Book, "--eInvoiceShuttle.Core:Addresses:Dump=true", "--eInvoiceShuttle.Core:Addresses:OutputFile=plain.csv");
+        Assert.Equal(0, exitCode);
+        Assert.Contains("\"C001\";\"Beispiel AG\";", File.ReadAllText(Path.Combine(dir, "plain.csv")));
     }
 }

@@ -168,7 +168,7 @@ internal class Program
                     var dirName = Path.GetDirectoryName(expandedDestination);
                     if (dirName != null)
                     {
-                        if (!Path.Exists(dirName))
+                        if (dirName.Length > 0 && !Path.Exists(dirName))
                         {
                             Directory.CreateDirectory(dirName!);
                         }
