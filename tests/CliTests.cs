@@ -82,9 +82,11 @@ public class CliTests
         Assert.Contains("\"Am Weg 1\"|\"12345\"|\"Kleinstadt\"|\"Germany\"|\"\"|\"DE\"", lines[3]);
         Assert.Contains((byte)0xDF, File.ReadAllBytes(csv)); // ß in ISO-8859-1
 
-        // a plain file name lands in the working folder
-        (exitCode, _) = RunCli(dir, Connection + "FileName=" + Book, "--eInvoiceShuttle.Core:Addresses:Dump=true", "--eInvoiceShuttle.Core:Addresses:OutputFile=plain.csv");
+        // a plain file name lands in the working folder; a quote inside a field is doubled
+        var book = CopyBook();
+        Execute(book, "UPDATE customers SET name = 'Beispiel \"Nord\" AG' WHERE id = 'C001'");
+        (exitCode, _) = RunCli(dir, Connection + "FileName=" + book, "--eInvoiceShuttle.Core:Addresses:Dump=true", "--eInvoiceShuttle.Core:Addresses:OutputFile=plain.csv");
         Assert.Equal(0, exitCode);
-        Assert.Contains("\"C001\";\"Beispiel AG\";", File.ReadAllText(Path.Combine(dir, "plain.csv")));
+        Assert.Contains("\"C001\";\"Beispiel \"\"Nord\"\" AG\";", File.ReadAllText(Path.Combine(dir, "plain.csv")));
     }
 }

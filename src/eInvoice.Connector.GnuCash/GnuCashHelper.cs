@@ -512,6 +512,7 @@ namespace eInvoice.Connector.GnuCash
 
         private void Dispose(bool disposing)
         {
+            if (disposing) CloseConnection();
         }
 
         public AccountDef? FindAccount(string name, bool regexSearch = false)

@@ -70,6 +70,7 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
             if (string.IsNullOrEmpty(connectString) || !tempHelper.Initialize(dbConfig.DatabaseType, connectString, out ex3))
             {
                 ex = ex3;
+                tempHelper.Dispose();
                 Log.Error($"Failed to initialize GnuCashHelper: {ex?.ExtMessage()}");
                 return false;
             }
@@ -301,10 +302,12 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
             }
             else
             {
-                string companyKeys = $"\"{id}\"{delimiter}\"{cData?.Name}\"{delimiter}\"{cData?.TradingName}\"{delimiter}\"{cData?.Vat}\"{delimiter}\"{cData?.Tin}\"{delimiter}";
+                string companyKeys = $"\"{Escape(id)}\"{delimiter}\"{Escape(cData?.Name)}\"{delimiter}\"{Escape(cData?.TradingName)}\"{delimiter}\"{Escape(cData?.Vat)}\"{delimiter}\"{Escape(cData?.Tin)}\"{delimiter}";
                 sb.Append(companyKeys);
             }
         }
+        // a quote inside a field is doubled, as CSV reads it back
+        static string? Escape(string? value) => value?.Replace("\"", "\"\"");
         void AddAddress(string prefix, AddressData? aData, bool header = true)
         {
             const int maxAddLines = 4;
@@ -322,22 +325,22 @@ public class InvoiceRepository : IInvoiceRepository, IDisposable
             {
 
                 string[] addrLines = GetAddrLines(aData, maxAddLines);
-                sb.Append($"\"{aData?.Contact}\"{delimiter}");
+                sb.Append($"\"{Escape(aData?.Contact)}\"{delimiter}");
                 for (int i = 0; i < maxAddLines; i++)
                 {
-                    sb.Append($"\"{addrLines[i]}\"{delimiter}");
+                    sb.Append($"\"{Escape(addrLines[i])}\"{delimiter}");
                 }
                 var kvs =
-                    $"\"{aData?.Street}\"{delimiter}" +
-                    $"\"{aData?.PostCode}\"{delimiter}" +
-                    $"\"{aData?.City}\"{delimiter}" +
-                    $"\"{aData?.Country}\"{delimiter}" +
-                    $"\"{aData?.SubCountry}\"{delimiter}" +
-                    $"\"{aData?.CountryCode}\"{delimiter}" +
-                    $"\"{aData?.Culture}\"{delimiter}" +
-                    $"\"{aData?.Phone}\"{delimiter}" +
-                    $"\"{aData?.Fax}\"{delimiter}" +
-                    $"\"{aData?.Mail}\"{delimiter}";
+                    $"\"{Escape(aData?.Street)}\"{delimiter}" +
+                    $"\"{Escape(aData?.PostCode)}\"{delimiter}" +
+                    $"\"{Escape(aData?.City)}\"{delimiter}" +
+                    $"\"{Escape(aData?.Country)}\"{delimiter}" +
+                    $"\"{Escape(aData?.SubCountry)}\"{delimiter}" +
+                    $"\"{Escape(aData?.CountryCode)}\"{delimiter}" +
+                    $"\"{Escape(aData?.Culture)}\"{delimiter}" +
+                    $"\"{Escape(aData?.Phone)}\"{delimiter}" +
+                    $"\"{Escape(aData?.Fax)}\"{delimiter}" +
+                    $"\"{Escape(aData?.Mail)}\"{delimiter}";
                 sb.Append(kvs);
             }
         }
