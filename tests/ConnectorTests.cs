@@ -121,9 +121,15 @@ public class ConnectorNotesTests
         var book = TestSupport.CopyBook();
         TestSupport.Execute(book, "UPDATE invoices SET notes = 'Culture:=en-GB\nPlease pay {{ GrossAmountSum }} by {{ DueDate | date: \"%Y-%m-%d\" }}.' WHERE id = '000001';" +
             "UPDATE entries SET description = 'Licence {{ InvoiceId }}' WHERE description = 'Software-Lizenz';" +
-            "UPDATE entries SET i_taxable = 0 WHERE description = 'Kleinauftrag';");
+            "UPDATE entries SET i_taxable = 0 WHERE description = 'Kleinauftrag';" +
+            "UPDATE entries SET quantity_num = 0 WHERE invoice = (SELECT guid FROM invoices WHERE id = '000004');" +
+            "UPDATE invoices SET notes = 'Vertrag:=V-7' WHERE id = '000004';");
         using var repository = TestSupport.OpenRepository(TestSupport.Connection + "FileName=" + book);
-        var invoices = repository.GetInvoices(new[] { "000001", "000002", "000005" }).ToDictionary(i => i.InvoiceId);
+        // another repository's alias table leaves this one's alone
+        var startup = new Startup(new[] { TestSupport.Connection + "FileName=" + book });
+        using var withoutAliases = new InvoiceRepository(startup.Configuration, new Dictionary<string, string>());
+        Assert.True(withoutAliases.SetDatabaseConnection(startup.DatabaseConfiguration, out var ex), ex?.Message);
+        var invoices = repository.GetInvoices(new[] { "000001", "000002", "000004", "000005" }).ToDictionary(i => i.InvoiceId);
 
         Assert.Equal("en-GB", invoices["000001"].CI.Name);
         Assert.Equal("Invoice", invoices["000001"].InvoiceType);
@@ -132,5 +138,11 @@ public class ConnectorNotesTests
 
         Assert.False(invoices["000005"].Valid);
         Assert.Contains("a tax category must be defined in the invoice notes", invoices["000005"].ErrorMsg);
+        Assert.Null(invoices["000005"].DueDate); // a draft: no other invoice's due date
+
+        // a tax-included price on no quantity: the price without tax
+        Assert.True(invoices["000004"].Valid, invoices["000004"].ErrorMsg);
+        Assert.Equal(100m, invoices["000004"].Items[0].Price);
+        Assert.Equal("V-7", invoices["000004"].Contract); // Vertrag through the alias table
     }
 }

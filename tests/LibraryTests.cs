@@ -33,6 +33,8 @@ public class LibraryTests
         Assert.Equal(250.10m, helper.NodeBalance("Bank", "2026", "2026", out error));
         Assert.Equal(-250.10m, helper.NodeBalance("Erlöse", "20260115", "20260115", out error));
         Assert.Equal(0m, helper.NodeBalance("Bank", "20260116", "2026", out error));
+        Assert.Null(helper.NodeBalance("Bank", "202601", "2026011", out error)); // not a whole day
+        Assert.Null(helper.NodeBalance("Bank", "20261", "2026", out error)); // not a whole month
         // the payments of 2025 (500.00 and 114.00), and only the positive or negative values
         Assert.Equal(614m, helper.NodeBalance("Bank", "2025", "2025", out error));
         Assert.Equal(0m, helper.NodeBalance("Bank", "2025", "2026", out error, includePositivValues: false));

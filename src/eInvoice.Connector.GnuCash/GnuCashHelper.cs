@@ -83,7 +83,7 @@ namespace eInvoice.Connector.GnuCash
             }
         }
 
-        private static IReadOnlyDictionary<string, string> _aliasTable = new Dictionary<string, string>();
+        private IReadOnlyDictionary<string, string> _aliasTable = new Dictionary<string, string>();
         private readonly IConfiguration? _config;
         private AppSettingsData _appSettingsData;
         private const string CultureInfoName = "Culture";
@@ -376,7 +376,8 @@ namespace eInvoice.Connector.GnuCash
         {
             except = null!;
             var dictBusiness = ReadSlotData(iDB, null, "options/Business%", out except);
-            var dictTax = ReadSlotData(iDB, null, "options/Tax%", out except);
+            var dictTax = ReadSlotData(iDB, null, "options/Tax%", out var exceptTax);
+            except ??= exceptTax;
             if (except != null)
             {
                 return false;
@@ -1105,7 +1106,13 @@ namespace eInvoice.Connector.GnuCash
         private bool TryFillCreditNote(Invoice invoice, out string? msg)
         {
             msg = null;
-            if (ReadSlotData(_dbHelper, invoice.Guid!, "credit-note", out var exz).TryGetValue("credit-note", out var cnote))
+            var slots = ReadSlotData(_dbHelper, invoice.Guid!, "credit-note", out var exz);
+            if (exz != null)
+            {
+                msg = exz.Message;
+                return false;
+            }
+            if (slots.TryGetValue("credit-note", out var cnote))
             {
                 if (cnote is long l)
                 {
@@ -1126,9 +1133,15 @@ namespace eInvoice.Connector.GnuCash
             {
                 invoice.DueDate = null;
             }
-            else
+            else if (!string.IsNullOrEmpty(invoice.PostTxnGuid)) // a draft has no posting transaction, nor a due date
             {
-                if (ReadSlotData(_dbHelper, invoice.PostTxnGuid!, "trans-date-due", out var exz).TryGetValue("trans-date-due", out var dueDate))
+                var slots = ReadSlotData(_dbHelper, invoice.PostTxnGuid!, "trans-date-due", out var exz);
+                if (exz != null)
+                {
+                    msg = exz.Message;
+                    return false;
+                }
+                if (slots.TryGetValue("trans-date-due", out var dueDate))
                 {
                     if (dueDate is DateTime dt)
                     {
@@ -1440,7 +1453,7 @@ namespace eInvoice.Connector.GnuCash
                                 entryPrice /= (1 + entryTotalTaxRate);
 
                                 // Set Price
-                                entry.Price = entryPrice / entryQuantity;
+                                entry.Price = entryQuantity != 0.0m ? entryPrice / entryQuantity : entry.Price / (1 + entryTotalTaxRate);
                             }
 
                             var entryNetPrice = entryPrice;

@@ -17,7 +17,7 @@ namespace eInvoice.Connector.GnuCash.DatabaseHelper
         {
             get
             {
-                string fileName = Path.GetFileName(ConnectString);
+                string fileName = Path.GetFileName(new SQLiteConnectionStringBuilder(ConnectString).DataSource);
                 return $"SQLite:{fileName}";
             }
         }

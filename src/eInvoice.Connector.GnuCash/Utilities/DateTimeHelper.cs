@@ -36,6 +36,11 @@ public static class DateTimeHelper
 			error = "Date string too long " + yearMonthDay;
 			return false;
 		}
+		if (actualLength == 5 || actualLength == 7)
+		{
+			error = "Incomplete month or day " + yearMonthDay;
+			return false;
+		}
 
 		try
 		{
